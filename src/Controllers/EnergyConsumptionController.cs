@@ -449,9 +449,14 @@ public class EnergyConsumptionController : BaseController
         foreach (var item in points)
         {
             Dictionary<string, double> dictionary=new Dictionary<string, double>();
-            // Per-device readings are selected in time order. Nothing is added to result, so the
-            // response holds whatever result contains at return.
+            // Per-device readings are selected in time order, so each date keeps the device's last
+            // reading of that date, rounded to two decimals, and result holds it under the name.
             var currentHistories=measurementHistories.Where(o => o.DeviceName == item.Key).OrderBy(o=>o.RecordTime);
+            foreach (var history in currentHistories)
+            {
+                dictionary[history.RecordTime.ToString("yyyy-MM-dd")] = Math.Round((double)history.DeviceValue,2);
+            }
+            result.Add(item.Key, dictionary);
         }
         _logger.LogInformation("药耗分析-按周统计");
         return toResponse(result);

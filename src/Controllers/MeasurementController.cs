@@ -7,7 +7,6 @@ using ZALRIRO.System.Model.DeviceDto;
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using ZALRIRO.System.Model.WorkDto;
 using System.Linq;
 
 namespace ZALRIRO.System.Hostd.Controllers
