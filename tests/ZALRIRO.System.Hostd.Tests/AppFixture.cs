@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
-using NLog.Targets;
 using NLog.Web;
 using SqlSugar;
 using Xunit;
@@ -14,13 +13,14 @@ namespace ZALRIRO.System.Hostd.Tests;
 
 /// <summary>
 /// Starts the program once, as Program.CreateHostBuilder joins it, on a fresh SQLite file made
-/// from schema.sql, with NLog's settings loaded as Program.Main loads them plus a memory target.
+/// from schema.sql, with NLog's settings loaded as Program.Main loads them and the console captured.
 /// </summary>
 public class AppFixture : IDisposable
 {
     public readonly WebApplicationFactory<Program> Factory;
     public readonly HttpClient Client;
-    public readonly MemoryTarget Logs = new MemoryTarget { Layout = "${logger}|${message} ${all-event-properties}" };
+    private readonly StringWriter _console = new StringWriter();
+    private readonly TextWriter _out;
     private readonly ConnectionConfig _config;
 
     public AppFixture()
@@ -35,9 +35,8 @@ public class AppFixture : IDisposable
         }
         AppSettings.Configuration["DbConnection:ConnectionString"] = $"Data Source={file};Pooling=False";
         _config = new ConnectionConfig { ConnectionString = AppSettings.Configuration["DbConnection:ConnectionString"], DbType = SqlSugar.DbType.Sqlite };
-        var nlog = NLog.LogManager.Setup().LoadConfigurationFromAppSettings().LogFactory.Configuration;
-        nlog.AddRuleForAllLevels(Logs);
-        NLog.LogManager.Configuration = nlog;
+        Console.SetOut(_out = TextWriter.Synchronized(_console));
+        NLog.LogManager.Setup().LoadConfigurationFromAppSettings();
         Put(new SysTasksQz { Name = "sync", Cron = "* * * * * ?", ClassName = "ZALRIRO.System.Tasks.Job_SyncProductOrder", IsStart = true },
             new SysTasksQz { Name = "ghost", Cron = "* * * * * ?", ClassName = "ZALRIRO.System.Tasks.NoSuchJob", IsStart = true });
         Factory = new WebApplicationFactory<Program>();
@@ -69,10 +68,12 @@ public class AppFixture : IDisposable
         return JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement.GetProperty("data");
     }
 
-    public bool LogHas(string text, int seconds = 5)
+    /// <summary>Whether the console shows the text within five seconds.</summary>
+    public bool LogHas(string text)
     {
-        for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
-            if (Logs.Logs.ToArray().Any(line => line.Contains(text))) return true;
+        for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(100))
+            lock (_out)
+                if (_console.ToString().Contains(text)) return true;
         return false;
     }
 
