@@ -1,5 +1,4 @@
 using Autofac;
-using Microsoft.AspNetCore.Mvc;
 using ZALRIRO.System.Hostd.Authorization;
 using ZALRIRO.System.Hostd.Extensions;
 using ZALRIRO.System.Hostd.Global;

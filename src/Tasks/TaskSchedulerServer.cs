@@ -15,15 +15,12 @@ namespace ZALRIRO.System.Tasks
 
     public class TaskSchedulerServer : ITaskSchedulerServer
     {
-        private readonly Task<IScheduler> _scheduler;
+        private readonly IJobFactory _jobFactory;
+        private IScheduler _scheduler;
 
         public TaskSchedulerServer(IJobFactory jobFactory)
         {
-            _scheduler = new StdSchedulerFactory().GetScheduler().ContinueWith(t =>
-            {
-                t.Result.JobFactory = jobFactory;
-                return t.Result;
-            });
+            _jobFactory = jobFactory;
         }
 
         /// <summary>
@@ -37,11 +34,15 @@ namespace ZALRIRO.System.Tasks
             if (!CronExpression.IsValidExpression(tasksQz.Cron ?? ""))
                 return new ApiResult { StatusCode = (int)StatusCodeType.Error, Message = $"任务【{tasksQz.Name}】添加失败：cron表达式{tasksQz.Cron}无效" };
 
-            var scheduler = await _scheduler;
+            if (_scheduler == null)
+            {
+                _scheduler = await new StdSchedulerFactory().GetScheduler();
+                _scheduler.JobFactory = _jobFactory;
+            }
             var job = JobBuilder.Create(jobType).WithIdentity(tasksQz.Id.ToString()).Build();
             var trigger = TriggerBuilder.Create().WithIdentity(tasksQz.Id.ToString()).WithCronSchedule(tasksQz.Cron).Build();
-            await scheduler.ScheduleJob(job, trigger);
-            await scheduler.Start();
+            await _scheduler.ScheduleJob(job, trigger);
+            await _scheduler.Start();
             return new ApiResult { StatusCode = (int)StatusCodeType.Success, Message = $"任务【{tasksQz.Name}】添加成功" };
         }
     }

@@ -57,7 +57,7 @@ namespace MQTTnet
 
 namespace MQTTnet.Protocol
 {
-    public enum MqttQualityOfServiceLevel { AtMostOnce, AtLeastOnce, ExactlyOnce }
+    public enum MqttQualityOfServiceLevel { AtMostOnce }
 }
 
 namespace MQTTnet.Client.Options
@@ -161,8 +161,8 @@ namespace MQTTnet.Client
 
         public async Task<MqttClientAuthenticateResult> ConnectAsync(IMqttClientOptions options, CancellationToken cancellationToken = default)
         {
-            var result = await _inner.ConnectAsync(((MqttClientOptions)options).Inner, cancellationToken);
-            return new MqttClientAuthenticateResult { ResultCode = result.ResultCode.ToString() };
+            await _inner.ConnectAsync(((MqttClientOptions)options).Inner, cancellationToken);
+            return new MqttClientAuthenticateResult();
         }
 
         public Task SubscribeAsync(MqttClientSubscribeOptions options) => _inner.SubscribeAsync(options.Inner, CancellationToken.None);
@@ -175,7 +175,6 @@ namespace MQTTnet.Client
 
     public class MqttClientAuthenticateResult
     {
-        public string ResultCode { get; set; }
     }
 
     public static class MqttClientExtensions

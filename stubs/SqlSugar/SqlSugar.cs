@@ -12,9 +12,9 @@ using Microsoft.Data.Sqlite;
 
 namespace SqlSugar
 {
-    public enum DbType { MySql, SqlServer, Sqlite, Oracle, PostgreSQL }
+    public enum DbType { MySql, SqlServer, Sqlite }
 
-    public enum InitKeyType { SystemTable, Attribute }
+    public enum InitKeyType { Attribute = 1 }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class SugarColumn : Attribute

@@ -6,7 +6,6 @@ using NLog.Web;
 using SqlSugar;
 using Xunit;
 using ZALRIRO.System.Common;
-using ZALRIRO.System.Hostd;
 using ZALRIRO.System.Model;
 
 namespace ZALRIRO.System.Hostd.Tests;
@@ -38,7 +37,8 @@ public class AppFixture : IDisposable
         Console.SetOut(_out = TextWriter.Synchronized(_console));
         NLog.LogManager.Setup().LoadConfigurationFromAppSettings();
         Put(new SysTasksQz { Name = "sync", Cron = "* * * * * ?", ClassName = "ZALRIRO.System.Tasks.Job_SyncProductOrder", IsStart = true },
-            new SysTasksQz { Name = "ghost", Cron = "* * * * * ?", ClassName = "ZALRIRO.System.Tasks.NoSuchJob", IsStart = true });
+            new SysTasksQz { Name = "ghost", Cron = "* * * * * ?", ClassName = "ZALRIRO.System.Tasks.NoSuchJob", IsStart = true },
+            new SysTasksQz { Name = "bad", Cron = "nope", ClassName = "ZALRIRO.System.Tasks.Job_SyncProductOrder", IsStart = true });
         Factory = new WebApplicationFactory<Program>();
         Client = Factory.CreateClient();
     }

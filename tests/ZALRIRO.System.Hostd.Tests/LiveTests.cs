@@ -20,7 +20,7 @@ public class LiveTests : AppTest
     private static IMqttClient Broker()
     {
         var client = new MqttFactory().CreateMqttClient();
-        client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).WithClientId(Guid.NewGuid().ToString()).Build()).Wait();
+        client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer(AppSettings.Configuration["MQTT:ServerHost"], int.Parse(AppSettings.Configuration["MQTT:ServerPort"])).WithClientId(Guid.NewGuid().ToString()).Build()).Wait();
         return client;
     }
 

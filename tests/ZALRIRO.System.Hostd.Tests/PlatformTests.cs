@@ -46,10 +46,11 @@ public class PlatformTests : AppTest
     }
 
     [Fact]
-    public void Started_tasks_run_on_their_cron_unknown_classes_are_reported_and_the_timer_ticks()
+    public void Started_tasks_run_on_their_cron_unknown_classes_and_bad_crons_are_reported_and_the_timer_ticks()
     {
         Assert.True(App.LogHas("Job_SyncProductOrder 执行"));
-        Assert.True(App.LogHas("ZALRIRO.System.Tasks.NoSuchJob"));
+        Assert.True(App.LogHas("找不到任务类ZALRIRO.System.Tasks.NoSuchJob"));
+        Assert.True(App.LogHas("cron表达式nope无效"));
         Assert.True(App.LogHas("Job1TimedService 执行"));
     }
 
