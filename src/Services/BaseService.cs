@@ -36,6 +36,12 @@ namespace ZALRIRO.System.Services
 
         public int Update(Expression<Func<T, bool>> lambdaExp, Expression<Func<T, T>> selectExp) =>
             Db.Updateable<T>().SetColumns(selectExp).Where(lambdaExp).ExecuteCommand();
+
+        /// <summary>
+        /// 按字段值统计行数
+        /// </summary>
+        protected Dictionary<string, int> CountBy(Func<T, string> key) =>
+            GetAll().GroupBy(o => key(o) ?? "").ToDictionary(g => g.Key, g => g.Count());
     }
 
     public class UnitOfWork : IUnitOfWork

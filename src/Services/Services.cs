@@ -25,8 +25,7 @@ namespace ZALRIRO.System.Services
     {
         public DeviceWarningService(ISqlSugarClient db) : base(db) { }
 
-        public Dictionary<string, int> QueryDeviceOnlineCount() =>
-            GetAll().GroupBy(o => o.DeviceName ?? "").ToDictionary(g => g.Key, g => g.Count());
+        public Dictionary<string, int> QueryDeviceOnlineCount() => CountBy(o => o.DeviceName);
     }
 
     public class MeasurementPointService : BaseService<MeasurementPoint>, IMeasurementPointService
@@ -73,8 +72,5 @@ namespace ZALRIRO.System.Services
         public Dictionary<string, int> QueryAssetsGroupByMajor() => CountBy(o => o.Major);
 
         public Dictionary<string, int> QueryAssetsGroupByCriticallity() => CountBy(o => o.Criticallity);
-
-        private Dictionary<string, int> CountBy(Func<Assets, string> key) =>
-            GetAll().GroupBy(o => key(o) ?? "").ToDictionary(g => g.Key, g => g.Count());
     }
 }
