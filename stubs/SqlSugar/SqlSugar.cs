@@ -125,7 +125,9 @@ namespace SqlSugar
 
         public QueryableProvider<T> Where(Expression<Func<T, bool>> expression)
         {
-            _wheres.Add(expression.Compile());
+            // As in SQL, a NULL column met by the filter leaves the row out rather than failing the query
+            var where = expression.Compile();
+            _wheres.Add(row => { try { return where(row); } catch (NullReferenceException) { return false; } });
             return this;
         }
 

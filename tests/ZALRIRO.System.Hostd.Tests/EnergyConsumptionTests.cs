@@ -16,7 +16,7 @@ public class EnergyConsumptionTests : AppTest
         App.Put(Point("RW", "1", "二沉池", "1#混合外回流流量计"), Point("BF", "2", "一区生化池", "进水流量计"), Point("BX", "2", "一区生化池", "搅拌器"),
             Point("SL", "3", "二区生化池", "污泥浓度计"), Point("ORP", "4", "一区生化池", "ORP仪"),
             Point("AN", "5", "反硝化滤池", "滤池液位计", "液位"), Point("CW", "6", "反硝化滤池", "清水池液位计", "液位"), Point("CB", "6", "反硝化滤池", "清水池液位计", "液位", "Bool"),
-            Point("AE", "7", "一区生化池", "精确曝气仪", "曝气流量"));
+            Point("AE", "7", "一区生化池", "精确曝气仪", "曝气流量"), Point("SPARE1", "0", device: "备用测点", monitType: null, dataType: null));
         var expected = new Dictionary<string, string[]>
         {
             ["GetReturnWater"] = new[] { "RW" }, ["GetBIOFlow"] = new[] { "BF" }, ["GetSludge"] = new[] { "SL" }, ["GetORP"] = new[] { "ORP" },
@@ -33,7 +33,7 @@ public class EnergyConsumptionTests : AppTest
             new EnergyConsumption { ConsumptionType = "PAM", PointName = "M1" }, new EnergyConsumption { ConsumptionType = "PAM2", PointName = "M2" },
             new EnergyConsumption { ConsumptionType = "乙酸钠", PointName = "N1" }, new EnergyConsumption { ConsumptionType = "次氯酸钠", PointName = "C1" },
             new EnergyConsumption { ConsumptionType = "DO", PointName = "D1" },
-            new EnergyConsumption { ConsumptionType = "JQBQ", PointName = "1#气体流量计反馈值" }, new EnergyConsumption { ConsumptionType = "JQBQ", PointName = "1#阀门开度反馈" });
+            new EnergyConsumption { ConsumptionType = "JQBQ", PointName = "1#气体流量计反馈值" }, new EnergyConsumption { ConsumptionType = "JQBQ", PointName = "1#阀门开度反馈" }, new EnergyConsumption { PointName = "S1" });
         var expected = new Dictionary<string, string[]>
         {
             ["GetPAC"] = new[] { "P1", "P2" }, ["GetPAM"] = new[] { "M1" }, ["GetNaAC"] = new[] { "N1" }, ["GetNaCIO"] = new[] { "C1" }, ["GetDO"] = new[] { "D1" },
