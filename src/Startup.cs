@@ -48,6 +48,6 @@ public class Startup
             endpoints.MapHub<DeviceHub>("/deviceHub");
         });
         app.UseAddTaskSchedulers(tasksQzService, schedulerServer);
-        mqttService.Start();
+        mqttService.Start().GetAwaiter().GetResult();
     }
 }

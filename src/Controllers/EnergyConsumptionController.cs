@@ -431,9 +431,8 @@ public class EnergyConsumptionController : BaseController
             { "乙酸钠7#流量计", "PLC4.PLC4_CHCOONA.LLLJ5" },
             { "乙酸钠8#流量计", "PLC4.PLC4_CHCOONA.LLLJ6" }
         };
-        // The seven days built here run from twenty days ago to fourteen days ago, not the current
-        // week.
-        var month=DateTime.Now.AddDays(-20);
+        // The seven days built here run from six days ago to today, the current week.
+        var month=DateTime.Now.AddDays(-6);
         List<string> dayList=new List<string>();
         for (int i = 0; i < 7; i++)
         {

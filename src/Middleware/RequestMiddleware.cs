@@ -13,12 +13,10 @@ namespace ZALRIRO.System.Hostd.Middleware
     public class RequestMiddleware
     {
         private readonly RequestDelegate _next;
-        private Stopwatch _stopwatch;
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         public RequestMiddleware(RequestDelegate next)
         {
-            _stopwatch = new Stopwatch();
             _next = next;
         }
 
@@ -33,7 +31,8 @@ namespace ZALRIRO.System.Hostd.Middleware
 
                 Stream originalBody = context.Response.Body;
 
-                _stopwatch.Restart();
+                // Each request keeps its own stopwatch, as requests run at the same time.
+                Stopwatch stopwatch = Stopwatch.StartNew();
 
                 //获取请求body内容
                 var requestContent = await GetRequesContent(context);
@@ -43,16 +42,22 @@ namespace ZALRIRO.System.Hostd.Middleware
                     // The response is captured in memory and then copied to the real stream.
                     context.Response.Body = ms;
 
-                    await _next.Invoke(context);
+                    try
+                    {
+                        await _next.Invoke(context);
+                    }
+                    finally
+                    {
+                        // Puts the original stream back for the middleware that runs before this one,
+                        // also when a later one throws.
+                        context.Response.Body = originalBody;
+                    }
 
                     // Rewind so the copy starts from the first byte written.
                     ms.Position = 0;
                     await ms.CopyToAsync(originalBody);
                 }
-                // Puts the original stream back for the middleware that runs before this one.
-                context.Response.Body = originalBody;
-
-                _stopwatch.Stop();
+                stopwatch.Stop();
 
                 //输出日志
                 var log = new NLog.LogEventInfo
@@ -60,7 +65,7 @@ namespace ZALRIRO.System.Hostd.Middleware
                     Message = "Success",
                     Properties =
                                 {
-                                    ["Elapsed"] = _stopwatch.ElapsedMilliseconds,
+                                    ["Elapsed"] = stopwatch.ElapsedMilliseconds,
                                     ["RequestBody"] = requestContent
                                 }
                 };

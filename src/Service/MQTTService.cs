@@ -53,7 +53,7 @@ namespace ZALRIRO.System.Hostd.Service
             this.hubContext = hubContext;
         }
 
-        public async void Start()
+        public async Task Start()
         {
             // 连接参数
             string server = AppSettings.Configuration["MQTT:ServerHost"];
@@ -73,8 +73,13 @@ namespace ZALRIRO.System.Hostd.Service
             // 处理MQTT参数
             var mqttServerOptions = new MqttServerOptionsBuilder().WithDefaultEndpoint().Build();
 
+            // A client replaced on reconnect is released first.
+            _client?.Dispose();
+
             // 初始化客户端
             _client = mqttFactory.CreateMqttClient();
+            // Attached before connecting, so retained messages sent on subscription are not lost.
+            _client.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate(MessageReceivedHandler);
 
             // 客户端连接参数
             var options = new MqttClientOptionsBuilder()
@@ -95,7 +100,6 @@ namespace ZALRIRO.System.Hostd.Service
                 resultSubscribe.GetAwaiter().GetResult();
             }
 
-            _client.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate(MessageReceivedHandler);
             Console.WriteLine("MQTTService Start");
         }
 
@@ -180,7 +184,7 @@ namespace ZALRIRO.System.Hostd.Service
                 // A disconnected client is reconnected through Start before publishing.
                 if (!_client.IsConnected)
                 {
-                    Start();
+                    await Start();
                 }
                 await _client.PublishAsync(appMsg, CancellationToken.None);
             }

@@ -16,10 +16,10 @@ namespace ZALRIRO.System.Hostd.Setup
     public static class SetupMQTT
     {
         /// <summary>
-        /// Because this method is async void, the caller goes on at the first await. Everything
-        /// after ConnectAsync runs later, and its exceptions cannot be caught by the caller.
+        /// Connect and subscribe finish before this method returns, so the registration below
+        /// comes before the container is built and a failure reaches the caller.
         /// </summary>
-        public static async void AddMQTTSetup(this IServiceCollection services)
+        public static void AddMQTTSetup(this IServiceCollection services)
         {
             #region MQTT订阅处理消息 
 
@@ -43,7 +43,7 @@ namespace ZALRIRO.System.Hostd.Setup
                             .WithCleanSession()
                             .Build();
             //客户端连接服务器
-            await mqttClient.ConnectAsync(options);
+            mqttClient.ConnectAsync(options).GetAwaiter().GetResult();
 
             // 创建订阅配置
             MqttClientSubscribeOptions subOptions = factory.CreateSubscribeOptionsBuilder()
@@ -51,7 +51,7 @@ namespace ZALRIRO.System.Hostd.Setup
                  .Build();
 
             //订阅配置
-            await mqttClient.SubscribeAsync(subOptions);
+            mqttClient.SubscribeAsync(subOptions).GetAwaiter().GetResult();
             // 设置消息接收事件处理程序
             mqttClient.UseApplicationMessageReceivedHandler(message =>
                 {

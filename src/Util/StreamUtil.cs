@@ -25,9 +25,9 @@ namespace ZALRIRO.System.Hostd.Util
         /// <returns></returns>
         public static string GenerateThumbnail(string originalBase64, int width, int height)
         {
+            string base64Text = string.Empty;
             try
             {
-                string base64Text = string.Empty;
                 // A data-URI prefix, the text before the first comma, is split off and put back on
                 // the result. Only the part after the first comma is decoded.
                 if (originalBase64.Contains(","))
@@ -62,8 +62,8 @@ namespace ZALRIRO.System.Hostd.Util
                 // console.
                 Console.WriteLine("生成缩略图失败:" + ex.Message);
             }
-            // If a prefix was split off, originalBase64 now holds only the part after it.
-            return originalBase64;
+            // A prefix that was split off is put back, as on success.
+            return base64Text + originalBase64;
         }
 
         //加载Base64的文件
@@ -144,7 +144,7 @@ namespace ZALRIRO.System.Hostd.Util
                     Json.Append("{");
                     for (int j = 0; j < target.Columns.Count; j++)
                     {
-                        Json.Append("\"" + target.Columns[j].ColumnName.ToString() + "\":\"" + (Convert.IsDBNull(target.Rows[i][j]) ? "" : Convert.ToString(target.Rows[i][j])) + "\"");
+                        Json.Append("\"" + target.Columns[j].ColumnName.ToString() + "\":" + JsonConvert.ToString(Convert.IsDBNull(target.Rows[i][j]) ? "" : Convert.ToString(target.Rows[i][j])));
                         // Commas go only between items, never after the last one.
                         if (j < target.Columns.Count - 1)
                         {
@@ -181,7 +181,7 @@ namespace ZALRIRO.System.Hostd.Util
                     Json.Append("{");
                     for (int j = 0; j < target.Columns.Count; j++)
                     {
-                        Json.Append("\"" + target.Columns[j].ColumnName.ToString() + "\":\"" + (Convert.IsDBNull(target.Rows[i][j]) ? "" : Convert.ToString(target.Rows[i][j])) + "\"");
+                        Json.Append("\"" + target.Columns[j].ColumnName.ToString() + "\":" + JsonConvert.ToString(Convert.IsDBNull(target.Rows[i][j]) ? "" : Convert.ToString(target.Rows[i][j])));
                         if (j < target.Columns.Count - 1)
                         {
                             Json.Append(",");
@@ -212,7 +212,7 @@ namespace ZALRIRO.System.Hostd.Util
             // comes after a comma when lstother is not empty.
             foreach (var o in lstother)
             {
-                Json.Append("\"" + o.Key + "\"" + ":\"" + o.Value + "\"");
+                Json.Append("\"" + o.Key + "\"" + ":" + JsonConvert.ToString(o.Value ?? ""));
                 Json.Append(",");
             }
             Json.Append("\"" + JsonName + "\":[");

@@ -124,7 +124,7 @@ namespace MQTTnet.Client.Receiving
 
 namespace MQTTnet.Client
 {
-    public interface IMqttClient
+    public interface IMqttClient : IDisposable
     {
         bool IsConnected { get; }
 
@@ -171,6 +171,8 @@ namespace MQTTnet.Client
 
         public Task PublishAsync(MqttApplicationMessage applicationMessage, CancellationToken cancellationToken) =>
             _inner.PublishAsync(applicationMessage.Inner, cancellationToken);
+
+        public void Dispose() => _inner.Dispose();
     }
 
     public class MqttClientAuthenticateResult

@@ -77,6 +77,8 @@ public class AppFixture : IDisposable
         return false;
     }
 
+    public string Log { get { lock (_out) return _console.ToString(); } }
+
     public void Dispose() => Factory.Dispose();
 }
 

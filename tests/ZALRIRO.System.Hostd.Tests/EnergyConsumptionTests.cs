@@ -58,7 +58,7 @@ public class EnergyConsumptionTests : AppTest
     [Fact]
     public void GetSpecialConsumptionByWeek_answers_each_listed_devices_last_reading_per_date()
     {
-        var first = DateTime.Today.AddDays(-20);
+        var first = DateTime.Today.AddDays(-6);
         App.Put(History("L1", 1.111f, first.AddHours(8), device: "PAC 1#流量计"), History("L1", 2.226f, first.AddHours(20), device: "PAC 1#流量计"),
             History("L1", 3, first.AddDays(1), device: "PAC 1#流量计"), History("L1", 4, first.AddDays(7), device: "PAC 1#流量计"),
             History("X", 5, first.AddHours(9), device: "未列出设备"));

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
@@ -84,5 +85,16 @@ public class LiveTests : AppTest
             return received.Count > 0;
         });
         Assert.Equal("zalriro/test hello", received[0]);
+
+        // A client that lost its connection is started again before the message goes out.
+        typeof(MQTTService).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, new MqttFactory().CreateMqttClient());
+        service.PublishMsg("zalriro/test", "again");
+        Until(() => received.Contains("zalriro/test again"));
+    }
+
+    [Fact]
+    public void AddMQTTSetup_registers_the_connection_handler_in_the_container()
+    {
+        Assert.NotNull(App.Factory.Services.GetService(Type.GetType("MQTTnet.AspNetCore.MqttConnectionHandler, MQTTnet.AspNetCore")));
     }
 }

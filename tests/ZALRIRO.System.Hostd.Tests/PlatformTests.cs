@@ -1,5 +1,8 @@
 using System.Data;
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -10,6 +13,7 @@ using SkiaSharp;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using Xunit;
 using ZALRIRO.System.Hostd.Authorization;
+using ZALRIRO.System.Hostd.Middleware;
 using ZALRIRO.System.Hostd.Util;
 
 namespace ZALRIRO.System.Hostd.Tests;
@@ -24,6 +28,23 @@ public class PlatformTests : AppTest
         App.Client.PostAsJsonAsync("api/Measurement/Query", new { pageIndex = 1, pageSize = 7 }).Result.EnsureSuccessStatusCode();
         Assert.True(App.LogHas("|ZALRIRO.System.Hostd.Middleware.RequestMiddleware|Success Elapsed="));
         Assert.True(App.LogHas("RequestBody={\"pageIndex\":1,\"pageSize\":7}"));
+
+        // A request that finishes while another runs leaves the other's time alone, and one that
+        // throws gives the response stream back.
+        var gate = new TaskCompletionSource();
+        var middleware = new RequestMiddleware(context => context.Request.Path == "/api/slow" ? gate.Task
+            : context.Request.Path == "/api/fail" ? throw new InvalidOperationException() : Task.CompletedTask);
+        HttpContext Request(string path) => new DefaultHttpContext { Request = { Path = path, Body = new MemoryStream(Encoding.UTF8.GetBytes(path)) } };
+        var failing = Request("/api/fail");
+        var body = failing.Response.Body;
+        Assert.ThrowsAsync<InvalidOperationException>(() => middleware.InvokeAsync(failing)).Wait();
+        Assert.Same(body, failing.Response.Body);
+        var slow = middleware.InvokeAsync(Request("/api/slow"));
+        middleware.InvokeAsync(Request("/api/fast")).Wait();
+        Thread.Sleep(300);
+        gate.SetResult();
+        slow.Wait();
+        Assert.InRange(long.Parse(Regex.Match(App.Log, @"Elapsed=(\d+), RequestBody=/api/slow").Groups[1].Value), 300, 10000);
     }
 
     [Fact]
@@ -81,8 +102,8 @@ public class PlatformTests : AppTest
         table.Columns.Add("c");
         table.Rows.Add("a\"b");
         table.Rows.Add(DBNull.Value);
-        Assert.Equal("{\"name\":[{\"c\":\"a\"b\"},{\"c\":\"\"}]}", StreamUtil.ObjToJson("name", table));
-        Assert.Equal("{\"Count\":50,\"list\":[{\"c\":\"a\"b\"},{\"c\":\"\"}]}", StreamUtil.ObjToJson("list", 50, table));
+        Assert.Equal("{\"name\":[{\"c\":\"a\\\"b\"},{\"c\":\"\"}]}", StreamUtil.ObjToJson("name", table));
+        Assert.Equal("{\"Count\":50,\"list\":[{\"c\":\"a\\\"b\"},{\"c\":\"\"}]}", StreamUtil.ObjToJson("list", 50, table));
         Assert.Equal("{\"k\":\"v\",\"name\":[{\"c\":\"a\\\"b\"},{\"c\":\"\"}]}", StreamUtil.ObjToJson("name", new Dictionary<string, string> { ["k"] = "v" }, table));
         Assert.Equal("{\"name\":[]}", StreamUtil.ObjToJson("name", table.Clone()));
         Assert.Equal("a", StreamUtil.JsonToObj<User>("{\"userName\":\"a\"}").UserName);
