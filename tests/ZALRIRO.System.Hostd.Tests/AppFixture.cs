@@ -72,8 +72,7 @@ public class AppFixture : IDisposable
     public bool LogHas(string text)
     {
         for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end; Thread.Sleep(100))
-            lock (_out)
-                if (_console.ToString().Contains(text)) return true;
+            if (Log.Contains(text)) return true;
         return false;
     }
 
