@@ -453,7 +453,7 @@ public class EnergyConsumptionController : BaseController
             var currentHistories=measurementHistories.Where(o => o.DeviceName == item.Key).OrderBy(o=>o.RecordTime);
             foreach (var history in currentHistories)
             {
-                dictionary[history.RecordTime.ToString("yyyy-MM-dd")] = Math.Round((double)history.DeviceValue,2);
+                dictionary[history.RecordTime.ToString("yyyy-MM-dd")] = Math.Round(history.DeviceValue,2);
             }
             result.Add(item.Key, dictionary);
         }
@@ -499,7 +499,7 @@ public class EnergyConsumptionController : BaseController
             {
                 // Kept readings are always more than 24 hours apart, so their dates differ and Add
                 // cannot hit a duplicate key. The value is rounded to two decimals.
-                dictionary.Add(history.RecordTime.ToString("yyyy-MM-dd"), Math.Round((double)history.DeviceValue,2));
+                dictionary.Add(history.RecordTime.ToString("yyyy-MM-dd"), Math.Round(history.DeviceValue,2));
                 // Moving the anchor to the kept reading's time means gaps are measured from the
                 // last sample, not from fixed midnights.
                 month = history.RecordTime;
@@ -510,7 +510,7 @@ public class EnergyConsumptionController : BaseController
         {
             // The newest reading always goes in as its date's value. The indexer is used so it
             // replaces a sample already kept for that date instead of throwing.
-            dictionary[currentHistories[^1].RecordTime.ToString("yyyy-MM-dd")] = Math.Round((double)currentHistories[^1].DeviceValue,2);
+            dictionary[currentHistories[^1].RecordTime.ToString("yyyy-MM-dd")] = Math.Round(currentHistories[^1].DeviceValue,2);
         }
         _logger.LogInformation("药耗分析-按周统计指定点位");
         return toResponse(dictionary);
@@ -546,13 +546,13 @@ public class EnergyConsumptionController : BaseController
             //如果大于24个小时
             if (history.RecordTime > month.AddHours(24))
             {
-                dictionary.Add(history.RecordTime.ToString("yyyy-MM-dd"), Math.Round((double)history.DeviceValue,2));
+                dictionary.Add(history.RecordTime.ToString("yyyy-MM-dd"), Math.Round(history.DeviceValue,2));
                 month = history.RecordTime;
             }
         }
         if (currentHistories.Length > 0)
         {
-            dictionary[currentHistories[^1].RecordTime.ToString("yyyy-MM-dd")] = Math.Round((double)currentHistories[^1].DeviceValue,2);
+            dictionary[currentHistories[^1].RecordTime.ToString("yyyy-MM-dd")] = Math.Round(currentHistories[^1].DeviceValue,2);
         }
         _logger.LogInformation("药耗分析-按月统计指定点位");
         return toResponse(dictionary);
